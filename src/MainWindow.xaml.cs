@@ -213,6 +213,12 @@ namespace RenvaLor
                 try
                 {
                     string json = System.IO.File.ReadAllText(configPath);
+                    // A string value is taken as its text and a number (baud_rate) as written, so
+                    // SaveConfig writes it back unchanged.
+                    foreach (var entry in System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json)!)
+                    {
+                        config[entry.Key] = entry.Value.ToString();
+                    }
                     UpdateStatus("Config loaded", "#06d6a0");
                 }
                 catch (Exception ex)
