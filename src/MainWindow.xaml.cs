@@ -1493,7 +1493,6 @@ namespace RenvaLor
                         
                         // Keep state as MSFSStarting so button remains clickable for retry
                         currentState = LauncherState.MSFSStarting;
-                        UpdateUIForState();
                     }
                 }
             }
@@ -1547,7 +1546,6 @@ namespace RenvaLor
                     
                     // Keep state as MSFSStarting so button remains clickable for retry
                     currentState = LauncherState.MSFSStarting;
-                    UpdateUIForState();
                 }
             }
             catch (Exception ex)
@@ -1631,7 +1629,11 @@ namespace RenvaLor
                             
                             // Keep state as MSFSStarting so button remains clickable for retry
                             currentState = LauncherState.MSFSStarting;
-                            UpdateUIForState();
+                            // This exit is reported here, so the handle is cleared and the data
+                            // flow check stopped: neither StatusTimer_Tick nor DataFlowCheckTimer_Tick
+                            // then resets the launcher to Initial over the retry.
+                            bridgeProcess = null;
+                            dataFlowCheckTimer?.Stop();
                         }
                     }
                 }
