@@ -36,6 +36,8 @@ namespace RenvaLor
         private List<string> availableComPorts = new List<string>();
         private int currentComPortIndex = 0;
         private DateTime lastComDetectionAttemptTime = DateTime.Now;
+        // Set by a manual retry, so the first attempt tests the picked port instead of auto-detecting
+        private bool manualComPortRetry = false;
         
         // Bridge output tracking
         private int bridgeOutputLineCount = 0;
@@ -375,6 +377,7 @@ namespace RenvaLor
                             AddActivityLog($"✓ USB device detected! Found {availablePorts.Count} COM port(s): {string.Join(", ", availablePorts)}");
                             currentState = LauncherState.COMDetectionInProgress;
                             comDetectionAttempts = 0;
+                            manualComPortRetry = false;
                             lastComDetectionAttemptTime = DateTime.Now;
                             stateStartTime = DateTime.Now;
                             UpdateUIForState();
@@ -405,6 +408,7 @@ namespace RenvaLor
                         AddActivityLog($"Retrying COM detection with {currentComPort}...");
                         currentState = LauncherState.COMDetectionInProgress;
                         comDetectionAttempts = 0;
+                        manualComPortRetry = true;
                         currentComPortIndex = 0;
                         // A manual retry tests only the port the user picked. That port counts
                         // toward the same 4-attempt limit, so one port gets four tries.
@@ -1241,6 +1245,7 @@ namespace RenvaLor
                     // Auto-start COM detection now that USB is connected
                     currentState = LauncherState.COMDetectionInProgress;
                     comDetectionAttempts = 0;
+                    manualComPortRetry = false;
                     lastComDetectionAttemptTime = DateTime.Now;
                     stateStartTime = DateTime.Now;
                     UpdateUIForState();
@@ -1260,7 +1265,7 @@ namespace RenvaLor
                 }
 
                 // Auto-detect COM port on the first attempt
-                if (comDetectionAttempts == 0)
+                if (comDetectionAttempts == 0 && !manualComPortRetry)
                 {
                     AddActivityLog("Step 1: Detecting Arduino device...");
                     
