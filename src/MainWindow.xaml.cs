@@ -1007,8 +1007,8 @@ namespace RenvaLor
         {
             try
             {
-                // Only check when we're in DataFlowActive or Complete state
-                if (currentState != LauncherState.DataFlowActive && currentState != LauncherState.Complete)
+                // Only check MSFS sessions in DataFlowActive or Complete state
+                if (currentSimulator != "MSFS" || (currentState != LauncherState.DataFlowActive && currentState != LauncherState.Complete))
                 {
                     return;
                 }
