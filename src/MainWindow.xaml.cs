@@ -348,7 +348,12 @@ namespace RenvaLor
                                    RadioXPlane.IsChecked == true ? "X-Plane" : "StreetRage";
                 currentConnection = RadioUSB.IsChecked == true ? "USB" : "WiFi";
                 // A null selection falls back to AUTO. LaunchBridge then omits LORRALIO_COM_PORT.
-                currentComPort = ComPortCombo.SelectedItem?.ToString() ?? "AUTO";
+                // Past Initial, AUTO keeps the port that COM detection found.
+                string selectedComPort = ComPortCombo.SelectedItem?.ToString() ?? "AUTO";
+                if (currentState == LauncherState.Initial || selectedComPort != "AUTO")
+                {
+                    currentComPort = selectedComPort;
+                }
 
                 // Handle different button clicks based on current state
                 switch (currentState)
