@@ -139,7 +139,7 @@ namespace RenvaLor
                 if (!System.IO.File.Exists(configPath))
                 {
                     // First run - show welcome message with USB cable prompt
-                    var result = MessageBox.Show(
+                    MessageBox.Show(
                         "Welcome to LorraLio Launcher!\n\n" +
                         "⚠️  IMPORTANT: Make sure your USB cable is connected to the LorraLio USB-C port before starting the app.\n\n" +
                         "To use LorraLio with your flight simulator:\n" +
