@@ -400,7 +400,7 @@ namespace RenvaLor
 
                     case LauncherState.COMDetectionFailed:
                         // COM detection failed - validate user selection and retry with selected port
-                        currentComPort = ComPortCombo.SelectedItem?.ToString() ?? "AUTO";
+                        currentComPort = selectedComPort;
                         
                         // AUTO is rejected here because in this state a concrete port is needed to
                         // rebuild the test list.
